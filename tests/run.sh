@@ -28,9 +28,13 @@ check "each new load gets a new order id" '[ "$(field "$(curl -s $site/buypage.a
 
 # 2. submit: the postback writes the signed, self-submitting form
 goods='Tea "Oolong" & Co'
-form=$(curl -s $site/buypage.aspx --data-urlencode "__VIEWSTATE=$(field "$page" __VIEWSTATE)" \
-    --data-urlencode "__EVENTVALIDATION=$(field "$page" __EVENTVALIDATION)" --data-urlencode "m_goodsname=$goods" \
-    -d m_Money=0.01 -d m_Order=$id -d m_KeyString1= -d m_KeyString2=note -d paytype=m_WXPay -d Button1=go)
+# posts the order form back as a browser would: submit PAGE GOODSNAME MONEY [FIELDS...]
+submit() {
+    curl -s $site/buypage.aspx --data-urlencode "__VIEWSTATE=$(field "$1" __VIEWSTATE)" \
+        --data-urlencode "__EVENTVALIDATION=$(field "$1" __EVENTVALIDATION)" --data-urlencode "m_goodsname=$2" \
+        -d m_Money=$3 -d m_Order=$(field "$1" m_Order) -d Button1=go "${@:4}"
+}
+form=$(submit "$page" "$goods" 0.01 -d m_KeyString1= -d m_KeyString2=note -d paytype=m_WXPay)
 check "form posts to the pay platform" 'has "$form" "action=\"http://pay.example/PersonPayAPI/PaySubmit.aspx\""'
 check "form carries the order, kept over the postback" '[ "$(field "$form" appid)/$(field "$form" money)/$(field "$form" orderid)" = "$appid/0.01/$id" ]'
 check "WeChat radio gives paytype weixinpay" '[ "$(field "$form" paytype)" = weixinpay ]'
@@ -58,6 +62,18 @@ check "wrong key fails the check" 'has "$logged" "数据校验失败"'
 
 # 4. return page
 check "return page shows the order, HTML-encoded" 'has "$(curl -s "$site/returnpage.aspx?orderid=A%26B")" "订单:A&amp;B已经支付成功"'
+
+# 5. the whole purchase through the pay platform's stand-in (stubs/pay), as a browser mapped to it
+page=$(curl -s $site/buypage.aspx)
+form=$(submit "$page" Tea 1.50 -d paytype=m_AliPay)
+order=$(field "$form" orderid) posted=()
+for name in appid goodsname money paytype orderid returnurl nodifyurl key; do posted+=(-d "$name=$(field "$form" $name)"); done
+platform() { curl -s --connect-to pay.example:80:127.0.0.1:8081 http://pay.example/PersonPayAPI/PaySubmit.aspx "${posted[@]}" "$@"; }
+shown=$(platform)
+check "platform shows the order unpaid, nothing logged yet" 'has "$shown" "未支付" && has "$shown" Tea && ! grep -qF "$order" "$log"'
+landed=$(platform -d pay=Pay -L)
+check "Pay notifies the site" 'grep -q "收到通知消息:.*orderid=$order,paytype=alipay,realmoney=1.50," "$log"'
+check "Pay sends the buyer to the return page" 'has "$landed" "订单:${order}已经支付成功"'
 
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]
