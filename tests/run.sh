@@ -53,9 +53,10 @@ notify() {
 }
 order=$(md5 "$RANDOM$$")
 sent="-d pay_payrecords_nodeuuid=N1 -d orderid=$order -d paytype=alipay -d realmoney=0.02 -d keystring1=k1"
-notify $sent -d keystring2= -d key=$(md5 "${appkey}k1${order}N1alipay0.02")
+signed=$(md5 "${appkey}k1${order}N1alipay0.02")
+notify $sent -d keystring2= -d key=$signed
 check "signed notification is logged" 'has "$logged" "收到通知消息:pay_payrecords_nodeuuid=N1,orderid=$order,"'
-notify $sent -d key=$(md5 "${appkey}k1${order}N1alipay0.02")
+notify $sent -d key=$signed
 check "missing field is named" 'has "$logged" "缺少keystring2"'
 notify $sent -d keystring2= -d key=$(md5 wrong)
 check "wrong key fails the check" 'has "$logged" "数据校验失败"'
