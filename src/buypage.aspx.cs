@@ -201,14 +201,14 @@ namespace MyPayPage
             formstr += "</script>";
 
             formstr = formstr.Replace("@appid", appid);
-            formstr = formstr.Replace("@goodsname", HttpUtility.HtmlAttributeEncode(goodsname));
-            formstr = formstr.Replace("@money", HttpUtility.HtmlAttributeEncode(money));
+            formstr = formstr.Replace("@goodsname", HttpUtility.HtmlAttributeEncode(goodsname).Replace("@", "&#64;"));
+            formstr = formstr.Replace("@money", HttpUtility.HtmlAttributeEncode(money).Replace("@", "&#64;"));
             formstr = formstr.Replace("@paytype", paytype);
-            formstr = formstr.Replace("@orderid", HttpUtility.HtmlAttributeEncode(orderid));
-            formstr = formstr.Replace("@returnurl", HttpUtility.HtmlAttributeEncode(returnurl));
-            formstr = formstr.Replace("@nodifyurl", HttpUtility.HtmlAttributeEncode(nodifyurl));
-            formstr = formstr.Replace("@keystring1", HttpUtility.HtmlAttributeEncode(keystring1));
-            formstr = formstr.Replace("@keystring2", HttpUtility.HtmlAttributeEncode(keystring2));
+            formstr = formstr.Replace("@orderid", HttpUtility.HtmlAttributeEncode(orderid).Replace("@", "&#64;"));
+            formstr = formstr.Replace("@returnurl", HttpUtility.HtmlAttributeEncode(returnurl).Replace("@", "&#64;"));
+            formstr = formstr.Replace("@nodifyurl", HttpUtility.HtmlAttributeEncode(nodifyurl).Replace("@", "&#64;"));
+            formstr = formstr.Replace("@keystring1", HttpUtility.HtmlAttributeEncode(keystring1).Replace("@", "&#64;"));
+            formstr = formstr.Replace("@keystring2", HttpUtility.HtmlAttributeEncode(keystring2).Replace("@", "&#64;"));
             formstr = formstr.Replace("@key", key);
 
             //发送处理
