@@ -59,14 +59,14 @@ namespace MyPayPage
         }
         protected void Page_Load(object sender, EventArgs e)
         {
-            string mmm = "";
+            string msg = "";
             Hashtable m_HH = new Hashtable();
             //---开始获取业务请求提交的参数，主要用于业务逻辑处理---
             //接收平台订单
             if (Request.Form["pay_payrecords_nodeuuid"] == null)
             {
-                mmm = "缺少平台订单id";
-                WriteLog(mmm);
+                msg = "缺少平台订单id";
+                WriteLog(msg);
                 return;
             }
             var pay_payrecords_nodeuuid = Request.Form["pay_payrecords_nodeuuid"].ToString();
@@ -74,8 +74,8 @@ namespace MyPayPage
             //接收请求订单
             if (Request.Form["orderid"] == null)
             {
-                mmm = "缺少订单id";
-                WriteLog(mmm);
+                msg = "缺少订单id";
+                WriteLog(msg);
                 return;
             }
             var orderid = Request.Form["orderid"].ToString();
@@ -83,16 +83,16 @@ namespace MyPayPage
             //接收请求支付方式，支付宝为alipay，微信为weixinpay
             if (Request.Form["paytype"] == null)
             {
-                mmm = "缺少支付类型";
-                WriteLog(mmm);
+                msg = "缺少支付类型";
+                WriteLog(msg);
                 return;
             }
             var paytype = Request.Form["paytype"].ToString();
             m_HH["paytype"] = paytype;
             if (Request.Form["realmoney"] == null)
             {
-                mmm = "缺少真实金额";
-                WriteLog(mmm);
+                msg = "缺少真实金额";
+                WriteLog(msg);
                 return;
             }
             //真实值
@@ -100,24 +100,24 @@ namespace MyPayPage
             m_HH["realmoney"] = realmoney;
             if (Request.Form["keystring1"] == null)
             {
-                mmm = "缺少keystring1";
-                WriteLog(mmm);
+                msg = "缺少keystring1";
+                WriteLog(msg);
                 return;
             }
             var keystring1 = Request.Form["keystring1"].ToString();
             m_HH["keystring1"] = keystring1;
             if (Request.Form["keystring2"] == null)
             {
-                mmm = "缺少keystring2";
-                WriteLog(mmm);
+                msg = "缺少keystring2";
+                WriteLog(msg);
                 return;
             }
             var keystring2 = Request.Form["keystring2"].ToString();
             m_HH["keystring2"] = keystring2;
             if (Request.Form["key"] == null)
             {
-                mmm = "缺少加密key";
-                WriteLog(mmm);
+                msg = "缺少加密key";
+                WriteLog(msg);
                 return;
             }
             var paykey = Request.Form["key"].ToString();
@@ -125,14 +125,14 @@ namespace MyPayPage
 
             if (paykey != key)
             {
-                mmm = "数据校验失败";
-                WriteLog(mmm);
+                msg = "数据校验失败";
+                WriteLog(msg);
                 return;
             }
-            mmm = "收到通知消息:" + "pay_payrecords_nodeuuid=" + pay_payrecords_nodeuuid + 
+            msg = "收到通知消息:" + "pay_payrecords_nodeuuid=" + pay_payrecords_nodeuuid + 
                 ",orderid=" + orderid + ",paytype=" + paytype + ",realmoney=" + realmoney +
                 ",keystring1=" + keystring1 + ",keystring2=" + keystring2 + ",key=" + paykey;
-            WriteLog(mmm);
+            WriteLog(msg);
         }
 
         /// <summary>
