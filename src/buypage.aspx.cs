@@ -67,7 +67,6 @@ namespace MyPayPage
         /// <returns></returns>
         private static string MakeKey(string appkey, Hashtable m_HH)
         {
-            string ret = "";
             //---开始获取业务请求提交的参数，主要用于各种状态下的校验---
             SortedDictionary<string, string> dic = new SortedDictionary<string, string>();//自动按Key字母排序
 
@@ -126,9 +125,7 @@ namespace MyPayPage
             {
                 temp += pair.Value;
             }
-            ret = md5(temp, 32);
-
-            return ret;
+            return md5(temp, 32);
         }
 
         protected void Button1_Click(object sender, EventArgs e)
