@@ -26,7 +26,7 @@ namespace MyPayPage
                 try
                 {
                     DateTime mNowDateTime = DateTime.Now;
-                    sMsg = mNowDateTime.ToLongDateString().ToString() + " " + mNowDateTime.ToLongTimeString().ToString() + " " + sMsg + "\r\n\r\n";
+                    sMsg = mNowDateTime.ToLongDateString() + " " + mNowDateTime.ToLongTimeString() + " " + sMsg + "\r\n\r\n";
 
                     string FilePath = Server.MapPath("~/") + "Log\\API_" + mNowDateTime.Year.ToString() + "-" + mNowDateTime.Month.ToString() + "-" + mNowDateTime.Day.ToString() + ".txt";
 
@@ -69,7 +69,7 @@ namespace MyPayPage
                 WriteLog(msg);
                 return;
             }
-            var pay_payrecords_nodeuuid = Request.Form["pay_payrecords_nodeuuid"].ToString();
+            var pay_payrecords_nodeuuid = Request.Form["pay_payrecords_nodeuuid"];
             m_HH["pay_payrecords_nodeuuid"] = pay_payrecords_nodeuuid;
             //接收请求订单
             if (Request.Form["orderid"] == null)
@@ -78,7 +78,7 @@ namespace MyPayPage
                 WriteLog(msg);
                 return;
             }
-            var orderid = Request.Form["orderid"].ToString();
+            var orderid = Request.Form["orderid"];
             m_HH["orderid"] = orderid;
             //接收请求支付方式，支付宝为alipay，微信为weixinpay
             if (Request.Form["paytype"] == null)
@@ -87,7 +87,7 @@ namespace MyPayPage
                 WriteLog(msg);
                 return;
             }
-            var paytype = Request.Form["paytype"].ToString();
+            var paytype = Request.Form["paytype"];
             m_HH["paytype"] = paytype;
             if (Request.Form["realmoney"] == null)
             {
@@ -96,7 +96,7 @@ namespace MyPayPage
                 return;
             }
             //真实值
-            var realmoney = Request.Form["realmoney"].ToString();
+            var realmoney = Request.Form["realmoney"];
             m_HH["realmoney"] = realmoney;
             if (Request.Form["keystring1"] == null)
             {
@@ -104,7 +104,7 @@ namespace MyPayPage
                 WriteLog(msg);
                 return;
             }
-            var keystring1 = Request.Form["keystring1"].ToString();
+            var keystring1 = Request.Form["keystring1"];
             m_HH["keystring1"] = keystring1;
             if (Request.Form["keystring2"] == null)
             {
@@ -112,7 +112,7 @@ namespace MyPayPage
                 WriteLog(msg);
                 return;
             }
-            var keystring2 = Request.Form["keystring2"].ToString();
+            var keystring2 = Request.Form["keystring2"];
             m_HH["keystring2"] = keystring2;
             if (Request.Form["key"] == null)
             {
@@ -120,7 +120,7 @@ namespace MyPayPage
                 WriteLog(msg);
                 return;
             }
-            var paykey = Request.Form["key"].ToString();
+            var paykey = Request.Form["key"];
             string key = MakeKey(appkey, m_HH);
 
             if (paykey != key)
